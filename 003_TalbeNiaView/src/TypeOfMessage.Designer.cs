@@ -1,0 +1,9 @@
+namespace TalbeNia.View
+{
+    public enum TypeOfMessage
+    {
+        Success,
+        Warning,
+        Error
+    }
+}
