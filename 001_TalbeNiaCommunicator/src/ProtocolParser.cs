@@ -99,7 +99,7 @@ namespace TalbeNia.Communicator
 			_refrigerantModeRun = false;
 
 			XmlSchemaSet schemaset = new XmlSchemaSet();
-			schemaset.Add("urn:AirKitRuleSchema", Application.StartupPath +@".\Projects\RuleScript\AirKitRuleSchema.xsd");
+			schemaset.Add("urn:AirKitRuleSchema", Path.Combine(Application.StartupPath, "Projects", "RuleScript", "AirKitRuleSchema.xsd"));
 			
 			XmlReaderSettings readerSettings = new XmlReaderSettings();
 			readerSettings.ProhibitDtd = false;

@@ -1,0 +1,59 @@
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
+
+namespace TalbeNia.View
+{
+    /// <summary>
+    /// Test-run result dialog
+    /// </summary>
+    public class TestRunResultDialog : Form
+    {
+        public TestRunResultGrid _testRunResultGrid = new TestRunResultGrid();
+
+        public TestRunResultDialog()
+        {
+            Text = "TalbeNia";
+            ClientSize = new Size(640, 480);
+            _testRunResultGrid.Dock = DockStyle.Fill;
+            Controls.Add(_testRunResultGrid);
+        }
+    }
+
+    /// <summary>
+    /// Test-run result grid: one row per inspect factor, one column per device
+    /// </summary>
+    public class TestRunResultGrid : UserControl
+    {
+        public UltraGrid _ultraGrid = new UltraGrid();
+
+        public TestRunResultGrid()
+        {
+            _ultraGrid.Dock = DockStyle.Fill;
+            Controls.Add(_ultraGrid);
+        }
+
+        /// <summary>
+        /// InspectFactor first, then the device columns in address order
+        /// </summary>
+        public void SortColumn()
+        {
+            int position = 0;
+
+            foreach (DataGridViewColumn column in _ultraGrid.Columns.Cast<DataGridViewColumn>()
+                .OrderBy(c => c.Name == "InspectFactor" ? -1 : int.Parse(c.Name)).ToList())
+            {
+                column.DisplayIndex = position++;
+            }
+        }
+
+        /// <summary>
+        /// fits the rows to their content
+        /// </summary>
+        public void AdjustRowDisplay()
+        {
+            _ultraGrid.AutoResizeRows(DataGridViewAutoSizeRowsMode.AllCells);
+        }
+    }
+}
