@@ -1,6 +1,8 @@
 // Stand-in for the commercial grid control Infragistics.Win.UltraWinGrid.UltraGrid, which no
-// package registry serves: a DataGridView that shows its bound table as it changes, with the layout members the
-// program calls (DisplayLayout.Bands[i].Columns[key].Header.Caption).
+// package registry serves: a DataGridView that shows its bound table as it changes, with the
+// layout members the program calls (DisplayLayout.Bands[i].Columns[key].Header.Caption and
+// Header.Position). It lays out its own columns, since Mono's DataGridView neither adds the
+// columns of a bound table that grows nor moves columns by DisplayIndex reliably.
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
@@ -10,6 +12,8 @@ namespace Infragistics.Win.UltraWinGrid
     public class UltraGrid : DataGridView
     {
         private DataTable _table;
+        private List<string> _order = new List<string>();
+        private Dictionary<string, string> _captions = new Dictionary<string, string>();
 
         public UltraGridLayout DisplayLayout { get; private set; }
 
@@ -21,8 +25,8 @@ namespace Infragistics.Win.UltraWinGrid
         }
 
         /// <summary>
-        /// The bound table: its columns and rows are copied into the grid as they change, so that
-        /// captions and column order set on the grid stay.
+        /// The bound table: its columns, in their shown order, and its rows are copied into the
+        /// grid as they change.
         /// </summary>
         public new DataTable DataSource
         {
@@ -33,16 +37,50 @@ namespace Infragistics.Win.UltraWinGrid
 
                 foreach (DataColumn column in _table.Columns)
                 {
-                    Columns.Add(column.ColumnName, column.ColumnName);
+                    _order.Add(column.ColumnName);
                 }
 
-                foreach (DataRow row in _table.Rows)
+                _table.Columns.CollectionChanged += (sender, e) =>
                 {
-                    ShowRow(row);
-                }
-
-                _table.Columns.CollectionChanged += (sender, e) => Columns.Add(((DataColumn)e.Element).ColumnName, ((DataColumn)e.Element).ColumnName);
+                    _order.Add(((DataColumn)e.Element).ColumnName);
+                    Rebuild();
+                };
                 _table.RowChanged += (sender, e) => ShowRow(e.Row);
+                Rebuild();
+            }
+        }
+
+        internal string GetCaption(string key)
+        {
+            return _captions.ContainsKey(key) ? _captions[key] : key;
+        }
+
+        internal void SetCaption(string key, string caption)
+        {
+            _captions[key] = caption;
+            Rebuild();
+        }
+
+        internal void SetPosition(string key, int position)
+        {
+            _order.Remove(key);
+            _order.Insert(position, key);
+            Rebuild();
+        }
+
+        private void Rebuild()
+        {
+            Rows.Clear();
+            Columns.Clear();
+
+            foreach (string key in _order)
+            {
+                Columns.Add(key, GetCaption(key));
+            }
+
+            foreach (DataRow row in _table.Rows)
+            {
+                ShowRow(row);
             }
         }
 
@@ -55,9 +93,9 @@ namespace Infragistics.Win.UltraWinGrid
                 Rows.Add();
             }
 
-            foreach (DataColumn column in _table.Columns)
+            foreach (string key in _order)
             {
-                Rows[index].Cells[column.ColumnName].Value = row[column];
+                Rows[index].Cells[key].Value = row[key];
             }
         }
     }
@@ -94,9 +132,12 @@ namespace Infragistics.Win.UltraWinGrid
             _grid = grid;
         }
 
+        /// <summary>
+        /// a column of the bound table; null before the bind
+        /// </summary>
         public UltraGridColumn this[string key]
         {
-            get { return new UltraGridColumn(_grid.Columns[key]); }
+            get { return _grid.DataSource != null && _grid.DataSource.Columns.Contains(key) ? new UltraGridColumn(_grid, key) : null; }
         }
     }
 
@@ -104,25 +145,35 @@ namespace Infragistics.Win.UltraWinGrid
     {
         public ColumnHeader Header { get; private set; }
 
-        public UltraGridColumn(DataGridViewColumn column)
+        public UltraGridColumn(UltraGrid grid, string key)
         {
-            Header = new ColumnHeader(column);
+            Header = new ColumnHeader(grid, key);
         }
     }
 
     public class ColumnHeader
     {
-        private readonly DataGridViewColumn _column;
+        private readonly UltraGrid _grid;
+        private readonly string _key;
 
-        public ColumnHeader(DataGridViewColumn column)
+        public ColumnHeader(UltraGrid grid, string key)
         {
-            _column = column;
+            _grid = grid;
+            _key = key;
         }
 
         public string Caption
         {
-            get { return _column.HeaderText; }
-            set { _column.HeaderText = value; }
+            get { return _grid.GetCaption(_key); }
+            set { _grid.SetCaption(_key, value); }
+        }
+
+        /// <summary>
+        /// place among the shown columns, from 0
+        /// </summary>
+        public int Position
+        {
+            set { _grid.SetPosition(_key, value); }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -41,10 +42,10 @@ namespace TalbeNia.View
         {
             int position = 0;
 
-            foreach (DataGridViewColumn column in _ultraGrid.Columns.Cast<DataGridViewColumn>()
-                .OrderBy(c => c.Name == "InspectFactor" ? -1 : int.Parse(c.Name)).ToList())
+            foreach (DataColumn column in _ultraGrid.DataSource.Columns.Cast<DataColumn>()
+                .OrderBy(c => c.ColumnName == "InspectFactor" ? -1 : int.Parse(c.ColumnName)).ToList())
             {
-                column.DisplayIndex = position++;
+                _ultraGrid.DisplayLayout.Bands[0].Columns[column.ColumnName].Header.Position = position++;
             }
         }
 
