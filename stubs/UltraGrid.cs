@@ -50,7 +50,7 @@ namespace Infragistics.Win.UltraWinGrid
             }
         }
 
-        internal string GetCaption(string key)
+        private string GetCaption(string key)
         {
             return _captions.ContainsKey(key) ? _captions[key] : key;
         }
@@ -164,7 +164,6 @@ namespace Infragistics.Win.UltraWinGrid
 
         public string Caption
         {
-            get { return _grid.GetCaption(_key); }
             set { _grid.SetCaption(_key, value); }
         }
 
