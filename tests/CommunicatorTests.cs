@@ -156,8 +156,7 @@ namespace TalbeNia.Tests
         /// </summary>
         public static byte[] ErrorHistoryPacket(byte part, byte count, params byte[] payload)
         {
-            byte[] body = new byte[] { 0xC8, 0x00, 0xF5, 0x00, part, count }.Concat(payload).ToArray();
-            return new byte[] { 0x32 }.Concat(body).Concat(new[] { body.Aggregate((a, b) => (byte)(a ^ b)), (byte)0x34 }).ToArray();
+            return Support.Frame(new byte[] { 0xC8, 0x00, 0xF5, 0x00, part, count }.Concat(payload).ToArray());
         }
 
         [Fact]

@@ -40,7 +40,14 @@ namespace TalbeNia.Tests
         /// </summary>
         public static byte[] Packet(byte sender, byte mode, params byte[] data)
         {
-            byte[] body = new byte[] { sender, 0x64, mode }.Concat(data).Concat(new byte[8 - data.Length]).ToArray();
+            return Frame(new byte[] { sender, 0x64, mode }.Concat(data).Concat(new byte[8 - data.Length]).ToArray());
+        }
+
+        /// <summary>
+        /// 32 body CHK 34, CHK the XOR of the body
+        /// </summary>
+        public static byte[] Frame(byte[] body)
+        {
             return new byte[] { 0x32 }.Concat(body).Concat(new[] { body.Aggregate((a, b) => (byte)(a ^ b)), (byte)0x34 }).ToArray();
         }
 
