@@ -1,10 +1,13 @@
 // Stand-in for the commercial grid control Infragistics.Win.UltraWinGrid.UltraGrid, which no
 // package registry serves: a DataGridView that shows its bound table as it changes, with the
 // layout members the program calls (DisplayLayout.Bands[i].Columns[key].Header.Caption and
-// Header.Position). It lays out its own columns, since Mono's DataGridView neither adds the
-// columns of a bound table that grows nor moves columns by DisplayIndex reliably.
+// Header.Position), and its Text as a caption bar above the rows. It lays out its own columns,
+// since Mono's DataGridView neither adds the columns of a bound table that grows nor moves
+// columns by DisplayIndex reliably.
+using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace Infragistics.Win.UltraWinGrid
@@ -14,6 +17,7 @@ namespace Infragistics.Win.UltraWinGrid
         private DataTable _table;
         private List<string> _order = new List<string>();
         private Dictionary<string, string> _captions = new Dictionary<string, string>();
+        private Label _caption = new Label();
 
         public UltraGridLayout DisplayLayout { get; private set; }
 
@@ -22,6 +26,30 @@ namespace Infragistics.Win.UltraWinGrid
             DisplayLayout = new UltraGridLayout(this);
             AllowUserToAddRows = false;
             ReadOnly = true;
+            _caption.Dock = DockStyle.Top;
+            _caption.TextAlign = ContentAlignment.MiddleCenter;
+            _caption.BackColor = SystemColors.ActiveCaption;
+            _caption.ForeColor = SystemColors.ActiveCaptionText;
+        }
+
+        protected override void OnTextChanged(EventArgs e)
+        {
+            base.OnTextChanged(e);
+            _caption.Text = Text;
+        }
+
+        /// <summary>
+        /// The caption bar goes above the grid in its parent, since a DataGridView draws over
+        /// its whole area.
+        /// </summary>
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+
+            if (Parent != null)
+            {
+                Parent.Controls.Add(_caption);
+            }
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using TalbeNia.Communicator;
 using TalbeNia.Shared;
 using Xunit;
@@ -37,14 +38,15 @@ namespace TalbeNia.Tests
         [Fact]
         public void RecordFileReplaysIntoPacketsAtTheirRecordTimes()
         {
-            string path = Support.WriteRecord("RCV/00:10:00:00.00/" + Support.Hex(First), "RCV/00:10:00:00.40/" + Support.Hex(Second));
+            string path = Support.WriteRecord("RCV/00:10:00:00.00/" + Support.Hex(First), "RCV/00:10:00:00.40/" + Support.Hex(Second), "NOISE/00:10:00:00.45/" + Support.Hex(First));
             var recordTimes = new List<DateTime>();
 
             var packets = Replay(path, recordTimes);
 
             DateTime start = new DateTime(2026, 12, 14, 10, 0, 0);
-            Assert.Equal(new[] { Tuple.Create("10 64 20 4B 00 00 00 00 00 00 00", start), Tuple.Create("C8 64 20 3C 28 00 00 00 00 00 00", start.AddMilliseconds(400)) }, packets);
-            Assert.Equal(new[] { start, start.AddMilliseconds(400) }, recordTimes);
+            Assert.Equal(new[] { Tuple.Create("10 64 20 4B 00 00 00 00 00 00 00", start), Tuple.Create("C8 64 20 3C 28 00 00 00 00 00 00", start.AddMilliseconds(400)), Tuple.Create("10 64 20 4B 00 00 00 00 00 00 00", start.AddMilliseconds(450)) }, packets);
+            // a NOISE line's longer prefix still gives its whole time
+            Assert.Equal(new[] { start, start.AddMilliseconds(400), start.AddMilliseconds(450) }, recordTimes);
         }
 
         [Fact]
@@ -159,6 +161,66 @@ namespace TalbeNia.Tests
             return Support.Frame(new byte[] { 0xC8, 0x00, 0xF5, 0x00, part, count }.Concat(payload).ToArray());
         }
 
+        /// <summary>
+        /// Opens a raw-data adapter as the program does, while a timer answers its file dialog with
+        /// the path and closes its message boxes; gives the bytes that arrive.
+        /// </summary>
+        static List<byte> OpenRawData(Adapter adapter, string path, int count)
+        {
+            Support.UseMessageLoop();
+            var received = new List<byte>();
+            adapter.DataReceived += (s, e) => received.AddRange(e.Data);
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    ComboBox fileName = form.Controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (fileName != null)
+                    {
+                        fileName.Text = path;
+                    }
+                    Button button = form.Controls.OfType<Button>().FirstOrDefault(c => c.Text == "Open" || c.Text == "OK");
+                    if (button != null)
+                    {
+                        button.PerformClick();
+                    }
+                }
+            };
+            timer.Start();
+
+            try
+            {
+                Assert.True(adapter.Open());
+                Support.Until(() => received.Count >= count);
+                return received;
+            }
+            finally
+            {
+                timer.Stop();
+                adapter.Close();
+            }
+        }
+
+        [Fact]
+        public void RawFileAdapterSendsEachHexByteOfThePickedFile()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, Support.Hex(First) + " " + Support.Hex(Second));
+
+            Assert.Equal(First.Concat(Second), OpenRawData(new RawFileAdapter(9600, 0), path, 28));
+        }
+
+        [Fact]
+        public void Snet1PlusFileAdapterSendsTheBytesAfterEachLinesTab()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "10:00:00.00\t" + Support.Hex(First) + "\r\n10:00:00.10\t" + Support.Hex(Second.Take(6).ToArray())
+                + "\r\n10:00:00.20\t" + Support.Hex(Second.Skip(6).ToArray()) + "\r\n");
+
+            Assert.Equal(First.Concat(Second), OpenRawData(new Snet1PlusFileAdapter(9600, 0), path, 28));
+        }
+
         [Fact]
         public void SerialAdapterTalksToTheDevice()
         {
@@ -184,9 +246,15 @@ namespace TalbeNia.Tests
 
                     Assert.True(adapter.SendPacket(Second, 5));
                     var sent = new byte[5];
-                    Task<int> read = Task.Run(() => device.Read(sent, 0, 5));
+                    Task read = Task.Run(() =>
+                    {
+                        for (int count = 0; count < 5; )
+                        {
+                            count += device.Read(sent, count, 5 - count);
+                        }
+                    });
                     Assert.True(read.Wait(5000));
-                    Assert.Equal(Second.Take(read.Result), sent.Take(read.Result));
+                    Assert.Equal(Second.Take(5), sent);
                 }
             }
             finally

@@ -11,9 +11,9 @@ namespace TalbeNia.Tests
 {
     public class ResultViewTests
     {
-        static void Feed(int sender, string name, object data)
+        static void Feed(int sender, string name, object data, string id = null)
         {
-            ServiceManager.ReportDataService.ProtocolParser_EntityReceived(null, new DataEntityEventArgs(new DataEntity { SenderAddress = sender, Name = name, Data = data }));
+            ServiceManager.ReportDataService.ProtocolParser_EntityReceived(null, new DataEntityEventArgs(new DataEntity { SenderAddress = sender, ID = id, Name = name, Data = data }));
         }
 
         [Fact]
@@ -27,11 +27,14 @@ namespace TalbeNia.Tests
             Feed(17, "Room temperature", 23.0);
             Feed(16, "Room temperature", 25.5);
             Feed(16, "Operation mode", "Cool");
+            // a value derived by a trigger keeps its source's name under its own ID
+            Feed(16, "Supply temperature", 20, "SupplyTemp");
+            Feed(16, "Supply temperature", 40, "SupplyTempDouble");
             Assert.Equal(new[] { "Inspect factor", "17", "16" }, shownColumns());
             Feed(200, "Outdoor temperature", 3.0);
 
             Assert.Equal(new[] { "Inspect factor", "16", "17", "200" }, shownColumns());
-            Assert.Equal(new[] { "Room temperature|25.5|23|", "Operation mode|Cool||", "Outdoor temperature|||3" },
+            Assert.Equal(new[] { "Room temperature|25.5|23|", "Operation mode|Cool||", "Supply temperature|20||", "Supply temperature|40||", "Outdoor temperature|||3" },
                 grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("|", new[] { "InspectFactor", "16", "17", "200" }.Select(c => r.Cells[c].Value))));
             controller.ToggleShow(false);
             Assert.False(grid.FindForm().Visible);

@@ -79,9 +79,9 @@ namespace TalbeNia.Communicator
                 if (firstIndex != -1)
                 {
                     char[] trims = { '/', '\t', '\r', '\n' };
-                    // Takes a fixed 19 characters from the prefix on, so shorter lines throw
-                    // ArgumentOutOfRangeException.
-                    string substringTable = lineTime.Substring(firstIndex, 19);
+                    // Takes the line from the prefix on; the time field stands between the first
+                    // two slashes, whatever the prefix's length.
+                    string substringTable = lineTime.Substring(firstIndex);
                     timeHaedData = substringTable.Split(trims); //Parser didn't work with direct array str
 
                     string dateString = timeHaedData[1];

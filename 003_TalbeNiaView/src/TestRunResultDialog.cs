@@ -1,6 +1,6 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
-using System.Linq;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
 
@@ -40,12 +40,22 @@ namespace TalbeNia.View
         /// </summary>
         public void SortColumn()
         {
-            int position = 0;
+            List<int> addresses = new List<int>();
 
-            foreach (DataColumn column in _ultraGrid.DataSource.Columns.Cast<DataColumn>()
-                .OrderBy(c => c.ColumnName == "InspectFactor" ? -1 : int.Parse(c.ColumnName)).ToList())
+            foreach (DataColumn column in _ultraGrid.DataSource.Columns)
             {
-                _ultraGrid.DisplayLayout.Bands[0].Columns[column.ColumnName].Header.Position = position++;
+                if (column.ColumnName != "InspectFactor")
+                {
+                    addresses.Add(int.Parse(column.ColumnName));
+                }
+            }
+
+            addresses.Sort();
+            _ultraGrid.DisplayLayout.Bands[0].Columns["InspectFactor"].Header.Position = 0;
+
+            for (int i = 0; i < addresses.Count; i++)
+            {
+                _ultraGrid.DisplayLayout.Bands[0].Columns[addresses[i].ToString()].Header.Position = i + 1;
             }
         }
 

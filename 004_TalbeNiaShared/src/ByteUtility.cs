@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace TalbeNia.Shared
 {
@@ -33,7 +32,14 @@ namespace TalbeNia.Shared
 
         public static string ToString(byte[] data, int length, string separator)
         {
-            return string.Join(separator, data.Take(length).Select(b => b.ToString("X2")));
+            string[] texts = new string[length];
+
+            for (int i = 0; i < length; i++)
+            {
+                texts[i] = data[i].ToString("X2");
+            }
+
+            return string.Join(separator, texts);
         }
     }
 }

@@ -5,13 +5,15 @@ namespace TalbeNia.Shared
 {
     public class BytesReceiveEventArgs : EventArgs
     {
-        public byte[] Data { get; private set; }
-        public DateTime TimeStamp { get; private set; }
+        private byte[] _data;
+        public byte[] Data { get { return _data; } }
+        private DateTime _timeStamp;
+        public DateTime TimeStamp { get { return _timeStamp; } }
 
         public BytesReceiveEventArgs(byte[] data, DateTime timeStamp)
         {
-            Data = data;
-            TimeStamp = timeStamp;
+            _data = data;
+            _timeStamp = timeStamp;
         }
     }
 
@@ -21,84 +23,95 @@ namespace TalbeNia.Shared
     /// </summary>
     public class PacketReceivedEventArgs : EventArgs
     {
-        public byte[] Packet { get; private set; }
-        public DateTime TimeStamp { get; private set; }
+        private byte[] _packet;
+        public byte[] Packet { get { return _packet; } }
+        private DateTime _timeStamp;
+        public DateTime TimeStamp { get { return _timeStamp; } }
         public int SenderAddress { get { return Packet[0]; } }
         public int DestAddress { get { return Packet[1]; } }
         public int Mode { get { return Packet[2]; } }
 
         public PacketReceivedEventArgs(byte[] packet, DateTime timeStamp)
         {
-            Packet = packet;
-            TimeStamp = timeStamp;
+            _packet = packet;
+            _timeStamp = timeStamp;
         }
     }
 
     public class DateTimeEventArgs : EventArgs
     {
-        public DateTime Value { get; private set; }
+        private DateTime _value;
+        public DateTime Value { get { return _value; } }
 
         public DateTimeEventArgs(DateTime value)
         {
-            Value = value;
+            _value = value;
         }
     }
 
     public class BoolEventArgs : EventArgs
     {
-        public bool Value { get; private set; }
+        private bool _value;
+        public bool Value { get { return _value; } }
 
         public BoolEventArgs(bool value)
         {
-            Value = value;
+            _value = value;
         }
     }
 
     public class DataEntityEventArgs : EventArgs
     {
-        public DataEntity DataEntity { get; private set; }
+        private DataEntity _dataEntity;
+        public DataEntity DataEntity { get { return _dataEntity; } }
 
         public DataEntityEventArgs(DataEntity dataEntity)
         {
-            DataEntity = dataEntity;
+            _dataEntity = dataEntity;
         }
     }
 
     public class RuleEntityEventArgs : EventArgs
     {
-        public RuleEntity RuleEntity { get; private set; }
+        private RuleEntity _ruleEntity;
+        public RuleEntity RuleEntity { get { return _ruleEntity; } }
 
         public RuleEntityEventArgs(RuleEntity ruleEntity)
         {
-            RuleEntity = ruleEntity;
+            _ruleEntity = ruleEntity;
         }
     }
 
     public class ParsedEEPROMPacketEventArgs : EventArgs
     {
+        private Dictionary<string, string> _values;
+
         /// <summary>
         /// value name to value text; the parser clears it after the event
         /// </summary>
-        public Dictionary<string, string> Values { get; private set; }
+        public Dictionary<string, string> Values { get { return _values; } }
 
         public ParsedEEPROMPacketEventArgs(Dictionary<string, string> values)
         {
-            Values = values;
+            _values = values;
         }
     }
 
     public class RefrigerantFactorEventArgs : EventArgs
     {
-        public bool IsModeRun { get; private set; }
+        private bool _isModeRun;
+        public bool IsModeRun { get { return _isModeRun; } }
+        private Dictionary<string, string> _factors;
+
         /// <summary>
         /// factor text to factor ID
         /// </summary>
-        public Dictionary<string, string> Factors { get; private set; }
+        public Dictionary<string, string> Factors { get { return _factors; } }
 
         public RefrigerantFactorEventArgs(bool isModeRun, Dictionary<string, string> factors)
         {
-            IsModeRun = isModeRun;
-            Factors = factors;
+            _isModeRun = isModeRun;
+            _factors = factors;
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using TalbeNia.Shared;
 
@@ -6,25 +7,28 @@ namespace TalbeNia.Service
 {
     public class DeviceAddedEventArgs : EventArgs
     {
-        public int Address { get; private set; }
+        private int _address;
+        public int Address { get { return _address; } }
 
         public DeviceAddedEventArgs(int address)
         {
-            Address = address;
+            _address = address;
         }
     }
 
     public class TestRunResultDataSet : DataSet
     {
+        private DataTable _testRunResultTable;
+
         /// <summary>
         /// one row per inspect factor, one column per device address
         /// </summary>
-        public DataTable TestRunResultTable { get; private set; }
+        public DataTable TestRunResultTable { get { return _testRunResultTable; } }
 
         public TestRunResultDataSet()
         {
-            TestRunResultTable = Tables.Add("TestRunResult");
-            TestRunResultTable.PrimaryKey = new[] { TestRunResultTable.Columns.Add("InspectFactor") };
+            _testRunResultTable = Tables.Add("TestRunResult");
+            _testRunResultTable.Columns.Add("InspectFactor");
         }
     }
 
@@ -38,14 +42,19 @@ namespace TalbeNia.Service
 
         private TestRunResultDataSet _testRunResultDataSet = new TestRunResultDataSet();
 
+        /// <summary>
+        /// the row of each inspect factor, by the value's ID and name together
+        /// </summary>
+        private Dictionary<string, DataRow> _rows = new Dictionary<string, DataRow>();
+
         public TestRunResultDataSet TestRunResultDataSet
         {
             get { return _testRunResultDataSet; }
         }
 
         /// <summary>
-        /// Puts a decoded value in the row of its name and the column of its sender; a new sender
-        /// adds its column.
+        /// Puts a decoded value in the row of its ID and name, which shows the name, and the column
+        /// of its sender; a new sender adds its column.
         /// </summary>
         public void ProtocolParser_EntityReceived(object sender, DataEntityEventArgs e)
         {
@@ -63,7 +72,15 @@ namespace TalbeNia.Service
                 }
             }
 
-            DataRow row = table.Rows.Find(entity.Name) ?? table.Rows.Add(entity.Name);
+            string key = entity.ID + "\n" + entity.Name;
+            DataRow row;
+
+            if (!_rows.TryGetValue(key, out row))
+            {
+                row = table.Rows.Add(entity.Name);
+                _rows.Add(key, row);
+            }
+
             row[column] = entity.Data == null ? (object)DBNull.Value : entity.Data.ToString();
 
             if (TestRunResultDataTableUpdated != null)
