@@ -25,6 +25,8 @@ namespace TalbeNia.Tests
             var packets = new List<Tuple<string, DateTime>>();
             bool ended = false;
             var communicator = new FileCommunicator(path, new UserInfo());
+            // its scan of the file at construction lets the file go
+            Assert.True(Support.Released(path));
             communicator.Tokenizer.PacketReceived += (s, e) => packets.Add(Tuple.Create(Support.Hex(e.Packet), e.TimeStamp));
             communicator.RecordTimeStampReceived += (s, e) => recordTimes.Add(e.Value);
             communicator.ReplayEndReached += (s, e) => ended = true;
@@ -47,6 +49,9 @@ namespace TalbeNia.Tests
             Assert.Equal(new[] { Tuple.Create("10 64 20 4B 00 00 00 00 00 00 00", start), Tuple.Create("C8 64 20 3C 28 00 00 00 00 00 00", start.AddMilliseconds(400)), Tuple.Create("10 64 20 4B 00 00 00 00 00 00 00", start.AddMilliseconds(450)) }, packets);
             // a NOISE line's longer prefix still gives its whole time
             Assert.Equal(new[] { start, start.AddMilliseconds(400), start.AddMilliseconds(450) }, recordTimes);
+
+            // a record of NOISE lines alone replays too
+            Assert.Equal(new[] { "10 64 20 4B 00 00 00 00 00 00 00" }, Replay(Support.WriteRecord("NOISE/00:10:00:00.00/" + Support.Hex(First)), new List<DateTime>()).Select(p => p.Item1));
         }
 
         [Fact]
@@ -97,12 +102,25 @@ namespace TalbeNia.Tests
 
             Assert.Equal(new byte[] { 0x10, 0xC8, 0x11, 0x12, 0x13, 0x14, 0x15 }, ReplaySenders(new FileAdapter(Support.WriteRecord(withInvalid.ToArray())), () => { }));
 
-            var adapter = new FileAdapter(Support.WriteRecord(lines));
+            // A long SND line before 10:00:04 ends the search's first 1000-byte window, from the file's
+            // middle, five bytes into the 10:00:05 record.
+            var withLongLine = new List<string>(lines);
+            withLongLine.Insert(4, "SND/00:10:00:03.50/" + new string('0', 1694));
+            var adapter = new FileAdapter(Support.WriteRecord(withLongLine.ToArray()));
             adapter.IsPaused = true;
             Assert.Equal(new byte[] { 0x14, 0x15 }, ReplaySenders(adapter, () =>
             {
                 adapter.Move(new DateTime(2026, 12, 14, 10, 0, 4));
                 adapter.IsPaused = false;
+            }));
+
+            // a time before the first record replays from the start
+            var early = new FileAdapter(Support.WriteRecord(lines));
+            early.IsPaused = true;
+            Assert.Equal(new byte[] { 0x10, 0x11, 0x12, 0x13, 0x14, 0x15 }, ReplaySenders(early, () =>
+            {
+                early.Move(new DateTime(2026, 12, 14, 9, 59, 59));
+                early.IsPaused = false;
             }));
         }
 
@@ -117,6 +135,7 @@ namespace TalbeNia.Tests
             tokenizer.DuplicateAddrPacketReceived += (s, e) => events.Add("duplicate " + Support.Hex(e.Packet));
             tokenizer.UndefinedDataReceived += (s, e) => events.Add("undefined " + Support.Hex(e.Data));
 
+            adapter.Send(0x32, 0x01, 0x02, 0x03, 0x04, 0x04, 0x34);
             adapter.Send(new byte[] { 0xAA, 0xBB }.Concat(First).ToArray());
             byte[] badChecksum = (byte[])First.Clone();
             badChecksum[12] ^= 0xFF;
@@ -126,6 +145,7 @@ namespace TalbeNia.Tests
 
             Assert.Equal(new[]
             {
+                "duplicate 32 01 02 03 04 04 34",
                 "undefined AA BB",
                 "packet 10 64 20 4B 00 00 00 00 00 00 00",
                 "duplicate 32 01 02 03 04 04 34",
@@ -206,9 +226,10 @@ namespace TalbeNia.Tests
         public void RawFileAdapterSendsEachHexByteOfThePickedFile()
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, Support.Hex(First) + " " + Support.Hex(Second));
+            File.WriteAllText(path, Support.Hex(First) + "\r\n" + Support.Hex(Second));
 
             Assert.Equal(First.Concat(Second), OpenRawData(new RawFileAdapter(9600, 0), path, 28));
+            Support.Until(() => Support.Released(path));
         }
 
         [Fact]

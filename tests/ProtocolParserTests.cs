@@ -51,6 +51,12 @@ namespace TalbeNia.Tests
             Assert.Equal(new object[] { 16, 31 }, new[] { _rules[0].ChildRules["Min"].Value, _rules[0].ChildRules["Max"].Value });
             Assert.Empty(Decode(0x05, 0x10, 80));
             Assert.Empty(Decode(0x10, 0x33, 80));
+
+            // a reloaded rule file decodes each packet once, with its own trigger
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, File.ReadAllText(Rules).Replace("TempCopy", "TempPlus"));
+            _parser.Initialize(path, _tokenizer);
+            Assert.Equal(new[] { "Temp=40", "TempPlus=41", "Pipe=30", "Fan=300", "ErrorCode=E012", "ErrNo=12" }, Decode(0x10, 0x10, 80, 30, 0x10, 12));
         }
 
         [Fact]
@@ -59,6 +65,7 @@ namespace TalbeNia.Tests
             _parser.Initialize(Rules, _tokenizer);
 
             // If GreaterThen 200 subtracts 100 before the halving; above FilterHigh 60 the value is dropped.
+            // Fan's map has no 5, and its If still compares the emptied value.
             Assert.Equal(new[] { "Temp=60", "TempCopy=61", "PipeOpen=255", "Fan=", "ErrorCode=", "ErrNo=0" }, Decode(0x10, 0x10, 220, 255, 0x50, 0));
             Assert.Equal(new[] { "Pipe=1", "Fan=300", "ErrorCode=E007", "ErrNo=7" }, Decode(0x10, 0x10, 130, 1, 0x10, 7));
         }
@@ -68,12 +75,13 @@ namespace TalbeNia.Tests
         {
             _parser.Initialize(Rules, _tokenizer);
 
-            Assert.Equal(new[] { "OpMode=Cool", "CoolTarget=22", "Low=1", "High=1", "Fault=1", "Alarm=Fault/Low/High/" }, Decode(0x10, 0x11, 0x10, 22, 0x07));
+            // Alarm's trigger repeats its text; it has no bits of its own for its Maskitem.
+            Assert.Equal(new[] { "OpMode=Cool", "CoolTarget=22", "Low=1", "High=1", "Fault=1", "Alarm=Fault/Low/High/", "AlarmCopy=Fault/Low/High/" }, Decode(0x10, 0x11, 0x10, 22, 0x07));
             Assert.Equal(DataEntityType.BOOLEAN, _entities[2].Type);
             Assert.Equal("Low", _entities[2].Name);
             Assert.Equal(1, _entities[0].ListValue);
-            Assert.Equal(new[] { "OpMode=Special", "Low=0", "High=0", "Fault=0", "Alarm=None" }, Decode(0x10, 0x11, 0x70, 22, 0));
-            Assert.Equal(new[] { "OpMode=Unknown", "Low=0", "High=1", "Fault=0", "Alarm=High/" }, Decode(0x10, 0x11, 0xF0, 22, 0x02));
+            Assert.Equal(new[] { "OpMode=Special", "Low=0", "High=0", "Fault=0", "Alarm=None", "AlarmCopy=None" }, Decode(0x10, 0x11, 0x70, 22, 0));
+            Assert.Equal(new[] { "OpMode=Unknown", "Low=0", "High=1", "Fault=0", "Alarm=High/", "AlarmCopy=High/" }, Decode(0x10, 0x11, 0xF0, 22, 0x02));
         }
 
         [Fact]
@@ -114,6 +122,8 @@ namespace TalbeNia.Tests
             _parser.ErrorHistroyPacketParsed += (s, e) => values = new Dictionary<string, string>(e.Values);
             _tokenizer.RcvPacketType = ReceivePacketType.EEPROM;
 
+            // a packet too short for its values fails, and leaves nothing behind for the next one
+            Assert.Throws<ArgumentOutOfRangeException>(() => _adapter.Send(CommunicatorTests.ErrorHistoryPacket(1, 1)));
             _adapter.Send(CommunicatorTests.ErrorHistoryPacket(1, 1, 4, 0x02, 0x02));
             _tokenizer.DisposeTimer();
 

@@ -80,6 +80,22 @@ namespace TalbeNia.Tests
         }
 
         /// <summary>
+        /// Whether nothing holds the file open any more.
+        /// </summary>
+        public static bool Released(string path)
+        {
+            try
+            {
+                File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Background workers report on this thread, as in the program's message loop.
         /// </summary>
         public static void UseMessageLoop()

@@ -195,8 +195,8 @@ namespace TalbeNia.Communicator
         private bool DoWork()
         {
             // Pause blocks the worker thread in 100 ms steps, so resuming can lag by up to that
-            // long.
-            while (this.IsPaused)
+            // long; a close ends it.
+            while (this.IsPaused && !_backgroundWorker.CancellationPending)
             {
                 Thread.Sleep(100);
             }
@@ -307,6 +307,11 @@ namespace TalbeNia.Communicator
 
             // Splitting at most into three parts keeps any '/' inside the data field intact.
             string[] dataTokens = packet.Split(new[] { '/' }, 3);
+
+            if (dataTokens.Length < 3)
+            {
+                return string.Empty;
+            }
 
             string pRcv = dataTokens[0];
             string pTime = dataTokens[1];

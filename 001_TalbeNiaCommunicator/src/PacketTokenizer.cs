@@ -102,7 +102,12 @@ namespace TalbeNia.Communicator
         {
             _buffer.Clear();
             _eepromBuffer.Clear();
-            _eepromTimer = null;
+            DisposeTimer();
+
+            if (_adapter != null)
+            {
+                _adapter.DataReceived -= _adapter_DataReceived;
+            }
 
             _adapter = adapter;
             _receivePacketType = ReceivePacketType.General;
@@ -188,6 +193,8 @@ namespace TalbeNia.Communicator
                     data[offset + 1] == 0xC8 &&          // Message Code 0xC8
                     data[offset + 3] == 0xF5 )           // CP to CI Command 0xF5
                 {
+                    checkSum = 0;
+
                     for (int i = offset + 1; i < tail - 2; i++ )
                     {
                         checkSum ^= data[i];
@@ -223,6 +230,7 @@ namespace TalbeNia.Communicator
 
                         _buffer.Clear();
                         CreateTimer(0, 0, 3);
+                        break;
                     }
                 }
             }
@@ -234,13 +242,13 @@ namespace TalbeNia.Communicator
         /// <param name="timeStamp"></param>
         private void ProcessGeneralPacket(DateTime timeStamp)
         {
-            // If it's not valid do not interpret it.
-            if( _buffer.UsedLength < PacketLength )
+            // If it's not valid do not interpret it. A duplicate address packet is the shorter one.
+            if( _buffer.UsedLength < PacketLength_DuplicateAddr )
             {
                 return;
             }
 
-            byte[] candidatePacket = _buffer.ReadUntilPosition(PacketLength);
+            byte[] candidatePacket = _buffer.ReadUntilPosition(Math.Min(_buffer.UsedLength, PacketLength));
 
             if( IsValidGeneralPacket(candidatePacket) )
             {

@@ -80,13 +80,15 @@ namespace TalbeNia.Communicator
 
 		public void Initialize(String protocolPath, PacketTokenizer _tokenizer)
 		{
-			// Each call adds the handlers again. Calling Initialize twice with the same tokenizer
-			// decodes every packet twice.
+			// The handlers are removed first, so that a reload with the same tokenizer decodes every
+			// packet once.
+			_tokenizer.PacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
+			_tokenizer.EntireErrorHistoryPacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
 			_tokenizer.PacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
 			_tokenizer.EntireErrorHistoryPacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
 
-			// The tables are cleared so that a reload starts fresh. _triggerContainer and
-			// _eepromValueXNavigator are not reset here.
+			// The tables are cleared so that a reload starts fresh. _eepromValueXNavigator is not
+			// reset here.
 			_protocolByModeTable.Clear();
 			_protocolBySubModeTable.Clear();
 			_combineForms.Clear();
@@ -94,6 +96,7 @@ namespace TalbeNia.Communicator
 			_eepromDataTable.Clear();
 			_refrigerantFactorTable.Clear();
 			_securityOptionID.Clear();
+			_triggerContainer = null;
 			_refrigerantDetectID = "";
 			_refrigerantDetectValue = "";
 			_refrigerantModeRun = false;
@@ -378,6 +381,9 @@ namespace TalbeNia.Communicator
 		{
 			byte[] reversedByte = e.Packet;
 
+			// A packet that failed to parse may have left values behind.
+			this._eepromDataTable.Clear();
+
 			XPathNodeIterator valuesIterator = _eepromValueXNavigator.Select("./ns:Value",_namespaceManager);
 
 			foreach (XPathNavigator valuesNavigator in valuesIterator)
@@ -554,7 +560,11 @@ namespace TalbeNia.Communicator
 						break;
 
 					case DataEntityType.MASK:
-						this.OnMaskEvent(rawDataBits, valuesNavigator, dataEntity);
+						// A trigger-derived entity has no bits of its own for per-bit events.
+						if (rawDataBits != null)
+						{
+							this.OnMaskEvent(rawDataBits, valuesNavigator, dataEntity);
+						}
 						break;
 				}
 
@@ -720,7 +730,7 @@ namespace TalbeNia.Communicator
 						}
 						else
 						{
-							targetValue = thisEntity.Data.ToString();
+							targetValue = Convert.ToString(thisEntity.Data);
 						}
 						
 						XPathNodeIterator securityOptionIterator = ifstatement.Select("ns:SecurityOption/ns:TargetOperation", _namespaceManager);
@@ -813,18 +823,18 @@ namespace TalbeNia.Communicator
 						// that is not truncated, so only its leading characters are written.
 						// Example: Digits "1/2" and 7 give "07".
 						string caster = "{0:D" + Convert.ToString(digits.Length) + "}";
-						value = string.Format(caster, Convert.ToInt32(value));
+						value = string.Format(caster, Convert.ToInt32(dataEntity.Data));
 					}
 					else
 						if (formType == "HEX")
 						{
 							string caster = "{0:X" + Convert.ToString(digits.Length) + "}";
-							value = string.Format(caster, Convert.ToInt32(value));
+							value = string.Format(caster, Convert.ToInt32(dataEntity.Data));
 						}
 					else
 							if (formType == "ASCII")
 							{
-								int cacheValue = Convert.ToInt32(value);
+								int cacheValue = Convert.ToInt32(dataEntity.Data);
 								// ASCII writes one character, so Digits should list exactly one
 								// position. More positions index past the one-character string and
 								// throw.
@@ -1354,26 +1364,26 @@ namespace TalbeNia.Communicator
 
 		private byte[] GetBufferProtocolXml(String fileName)
 		{
-			FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-			byte[] buffer = new byte[fileStream.Length];
-			// Everything is read in one call. This assumes Read fills the buffer, which holds for
-			// a local FileStream.
-			fileStream.Read(buffer, 0, buffer.Length);
-
-			string s = Encoding.UTF8.GetString(buffer);
-
-			// A file holding both the opening and closing RS485Protocol tags as UTF-8 text is
-			// treated as plain XML. Anything else is AES-decrypted with the built-in key.
-			if(s.Contains("<RS485Protocol") && s.Contains("</RS485Protocol>"))
+			using (FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
 			{
-				fileStream.Close();
-				return buffer;
-			}
-			else
-			{
-				byte[] plainData = TalbeNia.Shared.CryptoAES.Decrypt(buffer, "PROTOCOL_KEY_PLACEHOLDER");
-				fileStream.Close();
-				return plainData;
+				byte[] buffer = new byte[fileStream.Length];
+				// Everything is read in one call. This assumes Read fills the buffer, which holds for
+				// a local FileStream.
+				fileStream.Read(buffer, 0, buffer.Length);
+
+				string s = Encoding.UTF8.GetString(buffer);
+
+				// A file holding both the opening and closing RS485Protocol tags as UTF-8 text is
+				// treated as plain XML. Anything else is AES-decrypted with the built-in key.
+				if(s.Contains("<RS485Protocol") && s.Contains("</RS485Protocol>"))
+				{
+					return buffer;
+				}
+				else
+				{
+					byte[] plainData = TalbeNia.Shared.CryptoAES.Decrypt(buffer, "PROTOCOL_KEY_PLACEHOLDER");
+					return plainData;
+				}
 			}
 		}
 

@@ -126,7 +126,8 @@ namespace TalbeNia.Communicator
 
         protected override void _backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Each pass reads one space-separated hex token and sends it on as a single byte.
+            // Each pass reads one hex token, separated by spaces or line breaks, and sends it on as a
+            // single byte.
             while (!_backgroundWorker.CancellationPending && !_isEOF)
             {
                 try
@@ -139,7 +140,7 @@ namespace TalbeNia.Communicator
                     while (_streamReader.Peek() > -1)
                     {
                         temp = (char)_streamReader.Read();
-                        if (temp != ' ')
+                        if (!char.IsWhiteSpace(temp))
                         {
                             str += temp;
                         }
@@ -175,6 +176,8 @@ namespace TalbeNia.Communicator
 
                 }
             }
+
+            _streamReader.Dispose();
         }
     }
 }

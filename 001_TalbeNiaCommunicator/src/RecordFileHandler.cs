@@ -18,8 +18,7 @@ namespace TalbeNia.Communicator
         #region Constructor
 
         /// <summary>
-        /// Reads the whole file up to three times, and VerifyEncryptFile needs an RCV line or it
-        /// runs past the end.
+        /// Reads the whole file up to three times; a file with no RCV line counts as not encrypted.
         /// </summary>
         public RecordFileHandler(String filePath)
         {
@@ -230,12 +229,14 @@ namespace TalbeNia.Communicator
                 }
             }
 
-            // This reader is never disposed, so the file handle stays open until finalization.
-            StreamReader stream = new StreamReader(filePath);
-            
-            // search last time stamp
-            long cutEnd = stream.BaseStream.Length;
-            string lastLine = ReadLastLine(stream, cutEnd);
+            string lastLine;
+
+            using (StreamReader stream = new StreamReader(filePath))
+            {
+                // search last time stamp
+                long cutEnd = stream.BaseStream.Length;
+                lastLine = ReadLastLine(stream, cutEnd);
+            }
 
             if (lastLine.Contains("RCV/") || lastLine.Contains("NOISE/") || lastLine.Contains("SND/"))
             {
@@ -280,35 +281,36 @@ namespace TalbeNia.Communicator
 
         private static bool VerifyEncryptFile(string fileName)
         {
-            StreamReader reader = new StreamReader(fileName);
             bool returnValue = false;
 
-            while (true)
+            using (StreamReader reader = new StreamReader(fileName))
             {
-                string packet = reader.ReadLine();
-                int firstIndex = packet.IndexOf("RCV");
-
-                if (firstIndex == 0)
+                while (!reader.EndOfStream)
                 {
-                    string splitCode = "/";
-                    char[] cutNumbers = splitCode.ToCharArray();
-                    string[] message = packet.Split(cutNumbers, 3);
+                    string packet = reader.ReadLine();
+                    int firstIndex = packet.IndexOf("RCV");
 
-                    // A plain-text record passes the PDU check; if the first RCV line's data fails
-                    // it, the whole file is treated as encrypted.
-                    if (CheckValidPacket(message[2]))
+                    if (firstIndex == 0)
                     {
-                        returnValue = false;
-                        break;
-                    }
-                    else
-                    {
-                        returnValue = true;
-                        break;
+                        string splitCode = "/";
+                        char[] cutNumbers = splitCode.ToCharArray();
+                        string[] message = packet.Split(cutNumbers, 3);
+
+                        // A plain-text record passes the PDU check; if the first RCV line's data
+                        // fails it, the whole file is treated as encrypted.
+                        if (CheckValidPacket(message[2]))
+                        {
+                            returnValue = false;
+                            break;
+                        }
+                        else
+                        {
+                            returnValue = true;
+                            break;
+                        }
                     }
                 }
             }
-            reader.Close();
 
             return returnValue;
         }
@@ -373,13 +375,18 @@ namespace TalbeNia.Communicator
 
         private DateTime FindNextPacketTime(FileStream stream, long currentPosition, long endPosition, int hopCount)
         {
-            // Only 1000 bytes are read, so a record beyond that window counts as not found. The
-            // first line is usually cut off, and lines are split on CRLF only.
+            // Only 1000 bytes are read, so a record beyond that window, or cut at its edge, counts
+            // as not found. The first line is usually cut off, and lines are split on CRLF only.
             byte[] readByte = new byte[1000];
             stream.Position = currentPosition;
 
             int length = stream.Read(readByte, 0, readByte.Length);
             string dummyStr = System.Text.Encoding.UTF8.GetString(readByte);
+
+            if (length == readByte.Length)
+            {
+                dummyStr = dummyStr.Substring(0, dummyStr.LastIndexOf('\n') + 1);
+            }
 
             string[] stringSeparators = new string[] { "\r\n" };
             string[] packets = dummyStr.Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries);
@@ -420,9 +427,15 @@ namespace TalbeNia.Communicator
                 return 0;
             }
 
-            // go to left
+            // go to left; a time before the first record gives the file start
             if (currentTime > requestedTime)
             {
+                if (currentPosition == startPosition)
+                {
+                    targetPosition = startPosition;
+                    return 0;
+                }
+
                 return this.SearchTargetTime(stream, startPosition, currentPosition,
                     startPosition + (currentPosition - startPosition) / 2,
                     requestedTime, out targetPosition);

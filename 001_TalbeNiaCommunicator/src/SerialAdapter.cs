@@ -124,7 +124,8 @@ namespace TalbeNia.Communicator
                 }
                 catch (Exception)
                 {
-                
+                    // A failed read, such as from an unplugged device, ends the reading.
+                    break;
                 }
             }
         }

@@ -117,6 +117,8 @@ namespace TalbeNia.Communicator
             {
                 if (!DoWork()) break;
             }
+
+            _streamReader.Dispose();
         }
 
         private string ReadLine()
