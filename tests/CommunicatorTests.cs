@@ -277,6 +277,14 @@ namespace TalbeNia.Tests
                     Assert.True(read.Wait(5000));
                     Assert.Equal(Second.Take(5), sent);
                 }
+
+                // an unplugged device ends the reading, with no stream of empty reads
+                int reads = 0;
+                adapter.DataReceived += (s, e) => reads++;
+                System.Diagnostics.Process.Start("kill", Environment.GetEnvironmentVariable("SERIAL_DEVICE_PID")).WaitForExit();
+                System.Threading.Thread.Sleep(500);
+                Application.DoEvents();
+                Assert.Equal(0, reads);
             }
             finally
             {
