@@ -10,7 +10,7 @@ stubs=$(cd "$(dirname "$0")" && pwd)
 gcc -shared -fPIC -o "$stubs/modemlines.so" "$stubs/modemlines.c" -ldl
 socat pty,raw,echo=0,link=COM3 pty,raw,echo=0,link=COM3.device &
 socat_pid=$!
-trap 'kill $socat_pid 2>/dev/null' EXIT
+trap 'kill $socat_pid 2>/dev/null || true' EXIT
 export SERIAL_DEVICE_DIR=$PWD SERIAL_DEVICE_PID=$socat_pid
 while [ ! -e COM3 ] || [ ! -e COM3.device ]; do sleep 0.1; done
 if [ $# -eq 0 ]; then
