@@ -78,14 +78,14 @@ namespace TalbeNia.Communicator
 			_securityOptionID = new Dictionary<string, Dictionary<string, String>>();
 		}
 
-		public void Initialize(String protocolPath, PacketTokenizer _tokenizer)
+		public void Initialize(String protocolPath, PacketTokenizer tokenizer)
 		{
 			// The handlers are removed first, so that a reload with the same tokenizer decodes every
 			// packet once.
-			_tokenizer.PacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
-			_tokenizer.EntireErrorHistoryPacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
-			_tokenizer.PacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
-			_tokenizer.EntireErrorHistoryPacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
+			tokenizer.PacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
+			tokenizer.EntireErrorHistoryPacketReceived -= new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
+			tokenizer.PacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_PacketReceived);
+			tokenizer.EntireErrorHistoryPacketReceived += new EventHandler<PacketReceivedEventArgs>(_tokenizer_EntireErrorHistoryPacketReceived);
 
 			// The tables are cleared so that a reload starts fresh. _eepromValueXNavigator is not
 			// reset here.
@@ -141,8 +141,7 @@ namespace TalbeNia.Communicator
 				_mappingTable = null;
 			}
 		}
-		private
-		void ParseDeviceModel(XPathNavigator deviceModel)
+		private void ParseDeviceModel(XPathNavigator deviceModel)
 		{
 			XPathNodeIterator iterator = deviceModel.SelectChildren(XPathNodeType.Element);
 
@@ -223,7 +222,7 @@ namespace TalbeNia.Communicator
 
 			XPathNodeIterator iterator = thisElement.SelectChildren(XPathNodeType.Element);
 
-			int szType = 0;
+			int mode = 0;
 			string modeKey = null;
 			string submodeKey = null;
 			foreach (XPathNavigator child in iterator)
@@ -233,8 +232,8 @@ namespace TalbeNia.Communicator
 					case "Mode":
 						// The Type attribute is parsed as hex. A second Mode with the same device
 						// category and type makes Add throw during Initialize.
-						szType = Convert.ToInt32(child.GetAttribute("Type", ""), 16);
-						modeKey = GenerateProtocolModeHashKey(deviceType, szType);
+						mode = Convert.ToInt32(child.GetAttribute("Type", ""), 16);
+						modeKey = GenerateProtocolModeHashKey(deviceType, mode);
 						this._protocolByModeTable.Add(modeKey,child);
 						break;
 					case "SubMode":
@@ -294,7 +293,7 @@ namespace TalbeNia.Communicator
 			return deviceType + "_" + id + "_" + value;
 		}
 
-		string combinerKEY(String formID, String address)
+		string GenerateCombinerHashKey(String formID, String address)
 		{
 			return formID + "_" + address;
 		}
@@ -379,8 +378,6 @@ namespace TalbeNia.Communicator
 
 		private void ParseErrorHistoryPacket(PacketReceivedEventArgs e)
 		{
-			byte[] reversedByte = e.Packet;
-
 			// A packet that failed to parse may have left values behind.
 			this._eepromDataTable.Clear();
 
@@ -395,7 +392,7 @@ namespace TalbeNia.Communicator
 				int start = short.Parse(valuesNavigator.GetAttribute("BitStart", ""));
 				int end = short.Parse(valuesNavigator.GetAttribute("BitEnd", ""));
 
-				BitArray bits = ExtractBitsOfEERPOMPacket(start, end, reversedByte);
+				BitArray bits = ExtractBitsOfEEPROMPacket(start, end, e.Packet);
 
 				string valueType = GetType(valuesNavigator);
 				valueType = valueType.ToUpper();
@@ -578,7 +575,7 @@ namespace TalbeNia.Communicator
 
 			this.SecurityOptionIfCondition(valuesNavigator, dataEntity);
 
-			this.PushDataEntyEvent(dataEntity);
+			this.PushDataEntityEvent(dataEntity);
 
 			return dataEntity.Data;
 
@@ -681,7 +678,7 @@ namespace TalbeNia.Communicator
 			return this.ParseValueElement(dataEntity, rawDataBits, valuesNavigator);
 		}
 
-		private void PushDataEntyEvent(DataEntity dataEntity)
+		private void PushDataEntityEvent(DataEntity dataEntity)
 		{
 			if (this.EntityReceived != null)
 			{
@@ -712,7 +709,7 @@ namespace TalbeNia.Communicator
 			XPathNodeIterator ifStatement = valuesNavigator.Select("ns:If", _namespaceManager);
 
 			string targetValue;
-			bool finded = false;
+			bool found = false;
 			bool hasRef = false;
 			foreach (XPathNavigator ifstatement in ifStatement)
 			{
@@ -740,7 +737,7 @@ namespace TalbeNia.Communicator
 						}
 						if (targetValue == operand)
 						{
-							finded = true;
+							found = true;
 
 
 							string concatContext = "";
@@ -757,20 +754,16 @@ namespace TalbeNia.Communicator
 								this._securityOptionID.Add(thisEntity.ID, new Dictionary<string, string>());
 							}
 
-							foreach (object securityOptionIterator0 in securityOptionIterator)
+							foreach (XPathNavigator targetOperation in securityOptionIterator)
 							{
-								XPathNavigator navigatorParam0 = (XPathNavigator) securityOptionIterator0;
-								concatContext += navigatorParam0.Value;
+								concatContext += targetOperation.Value;
 							}
 
-							XPathNodeIterator securityOptionIterator2 = ifstatement.Select("ns:SecurityOption/ns:ConfidentialID", _namespaceManager);
+							XPathNodeIterator confidentialIDIterator = ifstatement.Select("ns:SecurityOption/ns:ConfidentialID", _namespaceManager);
 
-							foreach (object securityOptionIterator1 in securityOptionIterator2)
+							foreach (XPathNavigator confidentialID in confidentialIDIterator)
 							{
-								XPathNavigator navigatorParam0 = (XPathNavigator)securityOptionIterator1;
-								string dataParam0 = navigatorParam0.Value;
-
-								this._securityOptionID[thisEntity.ID].Add(dataParam0, concatContext);
+								this._securityOptionID[thisEntity.ID].Add(confidentialID.Value, concatContext);
 
 
 							}
@@ -782,7 +775,7 @@ namespace TalbeNia.Communicator
 
 			// Options are cleared only when this value declares TargetOperations and none of its
 			// If conditions matched. A value with no TargetOperations never clears anything.
-			if ((!finded) && hasRef)
+			if ((!found) && hasRef)
 			{
 				if (_securityOptionID.ContainsKey(thisEntity.ID))
 				{
@@ -808,7 +801,7 @@ namespace TalbeNia.Communicator
 					// Each sender address keeps its own copy of the form template, which starts
 					// from the Combiner format. Successive values overwrite their digit positions
 					// in it.
-					String key = combinerKEY(formID, Convert.ToString(dataEntity.SenderAddress));
+					String key = GenerateCombinerHashKey(formID, Convert.ToString(dataEntity.SenderAddress));
 
 					if (!this._combineForms.ContainsKey(key))
 					{
@@ -822,23 +815,22 @@ namespace TalbeNia.Communicator
 						// The value is padded to the number of digit positions. A value wider than
 						// that is not truncated, so only its leading characters are written.
 						// Example: Digits "1/2" and 7 give "07".
-						string caster = "{0:D" + Convert.ToString(digits.Length) + "}";
-						value = string.Format(caster, Convert.ToInt32(dataEntity.Data));
+						string format = "{0:D" + Convert.ToString(digits.Length) + "}";
+						value = string.Format(format, Convert.ToInt32(dataEntity.Data));
 					}
 					else
 						if (formType == "HEX")
 						{
-							string caster = "{0:X" + Convert.ToString(digits.Length) + "}";
-							value = string.Format(caster, Convert.ToInt32(dataEntity.Data));
+							string format = "{0:X" + Convert.ToString(digits.Length) + "}";
+							value = string.Format(format, Convert.ToInt32(dataEntity.Data));
 						}
 					else
 							if (formType == "ASCII")
 							{
-								int cacheValue = Convert.ToInt32(dataEntity.Data);
 								// ASCII writes one character, so Digits should list exactly one
 								// position. More positions index past the one-character string and
 								// throw.
-								value = Convert.ToChar(cacheValue).ToString();
+								value = Convert.ToChar(Convert.ToInt32(dataEntity.Data)).ToString();
 							}
 
 					char[] newForm = this._combineForms[key].ToCharArray();
@@ -848,32 +840,32 @@ namespace TalbeNia.Communicator
 						// Digits lists zero-based positions within the form, separated by "/".
 						// Example: format "E000", Digits "2/3" and value 45 give "E045".
 						int index = Convert.ToInt16(digits[i]);
-						newForm[index] = value.ToString()[i];
+						newForm[index] = value[i];
 					}
 
 					this._combineForms[key] = new string(newForm);
 
-					DataEntity newARGCode = new DataEntity();
-					newARGCode.SenderAddress = dataEntity.SenderAddress;
-					newARGCode.DestAddress = dataEntity.DestAddress;
-					newARGCode.ID = formID;
-					newARGCode.Name = formID;
-					newARGCode.TimeStamp = timeStamp;
-					newARGCode.DeviceType = deviceType;
+					DataEntity combinedCode = new DataEntity();
+					combinedCode.SenderAddress = dataEntity.SenderAddress;
+					combinedCode.DestAddress = dataEntity.DestAddress;
+					combinedCode.ID = formID;
+					combinedCode.Name = formID;
+					combinedCode.TimeStamp = timeStamp;
+					combinedCode.DeviceType = deviceType;
 
-					String tmpForm = this._combineForms[key];
+					String form = this._combineForms[key];
 					// A form equal to "E000" is reported as an empty string.
-					if (tmpForm == "E000")
+					if (form == "E000")
 					{
-						newARGCode.Data = "";
+						combinedCode.Data = "";
 					}
 					else
 					{
-						newARGCode.Data = this._combineForms[key];
+						combinedCode.Data = form;
 					}
-					// The combined code goes through PushDataEntyEvent, so a trigger keyed on the
+					// The combined code goes through PushDataEntityEvent, so a trigger keyed on the
 					// form ID also fires.
-					PushDataEntyEvent(newARGCode);
+					PushDataEntityEvent(combinedCode);
 				}
 			}
 		}
@@ -883,7 +875,7 @@ namespace TalbeNia.Communicator
 			XPathNodeIterator iterator = thisNavigator.Select("./ns:List/ns:Listitem", _namespaceManager);
 			string result = string.Empty;
 
-			string[] valueList;
+			string[] range;
 			int min, max;
 
 			foreach (XPathNavigator current in iterator)
@@ -892,13 +884,13 @@ namespace TalbeNia.Communicator
 				// not numeric are skipped. When several items match, the last one wins.
 				if (current.GetAttribute("value", "") != string.Empty)
 				{
-					string tempStr = current.GetAttribute("value", "");
+					string itemValue = current.GetAttribute("value", "");
 
-					if (tempStr.Contains("~"))
+					if (itemValue.Contains("~"))
 					{
-						valueList = tempStr.Split('~');
-						min = Convert.ToInt16(valueList[0], 10);
-						max = Convert.ToInt16(valueList[1], 10);
+						range = itemValue.Split('~');
+						min = Convert.ToInt16(range[0], 10);
+						max = Convert.ToInt16(range[1], 10);
 						if (value <= max && value >= min)
 							result = this.GetLocalizedValueFromNameElement(current);
 					}
@@ -906,7 +898,7 @@ namespace TalbeNia.Communicator
 					{
 						try
 						{
-							if (value == Convert.ToInt16(tempStr))
+							if (value == Convert.ToInt16(itemValue))
 								result = this.GetLocalizedValueFromNameElement(current);
 						}
 						catch (Exception)
@@ -1028,7 +1020,7 @@ namespace TalbeNia.Communicator
 				maskDataEntity.Data = Convert.ToInt16(value.Get(bit));
 				maskDataEntity.Type = DataEntityType.BOOLEAN;
 				
-				this.PushDataEntyEvent(maskDataEntity);
+				this.PushDataEntityEvent(maskDataEntity);
 			}
 		}
 
@@ -1036,8 +1028,7 @@ namespace TalbeNia.Communicator
 		{
 			XPathNodeIterator iterator = thisNavigator.Select("./ns:Name", _namespaceManager);
 			iterator.MoveNext();
-			string result = iterator.Current.Value;
-			return result;
+			return iterator.Current.Value;
 		}
 
 		private int GetSecurityClass(XPathNavigator thisNavigator)
@@ -1055,23 +1046,20 @@ namespace TalbeNia.Communicator
 		{
 			XPathNodeIterator iterator = thisNavigator.Select("./ns:Type", _namespaceManager);
 			iterator.MoveNext();
-			string result = iterator.Current.Value;
-			return result;
+			return iterator.Current.Value;
 		}
 
 		private MeasureType GetUnit(XPathNavigator thisNavigator)
 		{
 			XPathNodeIterator iterator = thisNavigator.Select("./ns:Unit", _namespaceManager);
 			iterator.MoveNext();
-			string unit = iterator.Current.Value;
-			return Metric.Parse(unit);
+			return Metric.Parse(iterator.Current.Value);
 		}
 
 		private string GetID(XPathNavigator thisNavigator)
 		{
 			Debug.Assert(thisNavigator.Name == "Value");
-			string id = thisNavigator.GetAttribute("ID", "");
-			return id;
+			return thisNavigator.GetAttribute("ID", "");
 		}
 
 		private bool GetIsFixed(XPathNavigator thisNavigator)
@@ -1093,8 +1081,7 @@ namespace TalbeNia.Communicator
 				iterator.MoveNext();
 				XPathNavigator combinerNavigator = iterator.Current;
 				formID = combinerNavigator.GetAttribute("ID", "");
-				string TempStr = combinerNavigator.GetAttribute("Digits", "");
-				digits = TempStr.Split('/');
+				digits = combinerNavigator.GetAttribute("Digits", "").Split('/');
 				formType = combinerNavigator.GetAttribute("Type", "");
 				formType = formType.ToUpper();
 				return true;
@@ -1106,18 +1093,18 @@ namespace TalbeNia.Communicator
 		{
 			XPathNodeIterator iterator = thisNavigator.Select("ns:ChangeEntity", _namespaceManager);
 
-			string placeHolder;
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			string field;
+			foreach (XPathNavigator changeEntity in iterator)
 			{
-				placeHolder = navigatorParam0.GetAttribute("Field", "");
-				placeHolder = placeHolder.ToUpper();
-				switch (placeHolder)
+				field = changeEntity.GetAttribute("Field", "");
+				field = field.ToUpper();
+				switch (field)
 				{
 					case "ID":
-						dataEntity.ID = navigatorParam0.Value.ToString(); break;
+						dataEntity.ID = changeEntity.Value; break;
 
 					case "SENDERADDRESS":
-						dataEntity.SenderAddress = int.Parse(navigatorParam0.Value); break;
+						dataEntity.SenderAddress = int.Parse(changeEntity.Value); break;
 				}
 			}
 		}
@@ -1127,31 +1114,31 @@ namespace TalbeNia.Communicator
 			XPathNodeIterator iterator = thisNavigator.Select("ns:Calibrate", _namespaceManager);
 			Double returnValue = Convert.ToDouble(value);
 
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			foreach (XPathNavigator calibrate in iterator)
 			{
-				string attrParam0 = navigatorParam0.GetAttribute("Operation", "");
-				double dataParam0 = double.Parse(navigatorParam0.Value);
+				string operation = calibrate.GetAttribute("Operation", "");
+				double operand = double.Parse(calibrate.Value);
 
-				switch (attrParam0.ToUpper())
+				switch (operation.ToUpper())
 				{
 					case "ADD":
 					case "ADDITION":
-						returnValue = returnValue + dataParam0; break;
+						returnValue = returnValue + operand; break;
 
 					case "SUB":
 					case "SUBTRACT":
-						returnValue = returnValue - dataParam0; break;
+						returnValue = returnValue - operand; break;
 
 					case "MUL":
 					case "MULTIPLY":
-						returnValue = returnValue * dataParam0; break;
+						returnValue = returnValue * operand; break;
 
 					case "DIV":
 					case "DIVISION":
-						returnValue = returnValue / dataParam0; break;
+						returnValue = returnValue / operand; break;
 
 					case "SUBSTITUTION":
-						returnValue = dataParam0; break;
+						returnValue = operand; break;
 				}
 			}
 			return returnValue;
@@ -1160,38 +1147,38 @@ namespace TalbeNia.Communicator
 		private void ChangeEntityIf(XPathNavigator valuesNavigator, DataEntity dataEntity)
 		{
 			XPathNodeIterator iterator = valuesNavigator.Select("ns:If", _namespaceManager);
-			Double dataData = Convert.ToDouble(dataEntity.Data);
+			Double data = Convert.ToDouble(dataEntity.Data);
 
-			string attrParam0, attrOperand0;
+			string operation, operandText;
 			double operand;
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			foreach (XPathNavigator ifStatement in iterator)
 			{
-				attrParam0 = navigatorParam0.GetAttribute("Operation", "");
-				attrOperand0 = navigatorParam0.GetAttribute("Operand", "");
+				operation = ifStatement.GetAttribute("Operation", "");
+				operandText = ifStatement.GetAttribute("Operand", "");
 				// The operand must parse as a number even for If elements meant for security
 				// options.
-				operand = double.Parse(attrOperand0);
+				operand = double.Parse(operandText);
 
-				switch (attrParam0.ToUpper())
+				switch (operation.ToUpper())
 				{
 					case "GREATERTHEN":
-						if (dataData > operand)
+						if (data > operand)
 						{
-							ChangeEntity(navigatorParam0, dataEntity);
+							ChangeEntity(ifStatement, dataEntity);
 						};
 						break;
 
 					case "EQUAL":
-						if (dataData == operand)
+						if (data == operand)
 						{
-							ChangeEntity(navigatorParam0, dataEntity);
+							ChangeEntity(ifStatement, dataEntity);
 						};
 						break;
 
 					case "LOWERTHAN":
-						if (dataData < operand)
+						if (data < operand)
 						{
-							ChangeEntity(navigatorParam0, dataEntity);
+							ChangeEntity(ifStatement, dataEntity);
 						}
 						break;
 					default:
@@ -1210,34 +1197,34 @@ namespace TalbeNia.Communicator
 			// value already changed by earlier ones.
 			Double returnValue = Convert.ToDouble(value);
 
-			string attrParam0, attrOperand0;
+			string operation, operandText;
 			double operand;
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			foreach (XPathNavigator ifStatement in iterator)
 			{
-				attrParam0 = navigatorParam0.GetAttribute("Operation", "");
-				attrOperand0 = navigatorParam0.GetAttribute("Operand", "");
-				operand = double.Parse(attrOperand0);
+				operation = ifStatement.GetAttribute("Operation", "");
+				operandText = ifStatement.GetAttribute("Operand", "");
+				operand = double.Parse(operandText);
 
-				switch (attrParam0.ToUpper())
+				switch (operation.ToUpper())
 				{
 					case "GREATERTHEN":
 						if (returnValue > operand)
 						{
-							returnValue = (double)this.CalibrateValue(navigatorParam0, returnValue);
+							returnValue = (double)this.CalibrateValue(ifStatement, returnValue);
 						};
 						break;
 						
 					case "EQUAL":
 						if (returnValue == operand)
 						{
-							returnValue = (double)this.CalibrateValue(navigatorParam0, returnValue);
+							returnValue = (double)this.CalibrateValue(ifStatement, returnValue);
 						};
 						break;
 
 					case "LOWERTHAN":
 						if (returnValue < operand)
 						{
-							returnValue = (double)this.CalibrateValue(navigatorParam0, returnValue);
+							returnValue = (double)this.CalibrateValue(ifStatement, returnValue);
 						}
 						break;
 					default:
@@ -1252,20 +1239,18 @@ namespace TalbeNia.Communicator
 			// The unboxing cast works because CalibrateValue always returns a boxed double.
 			double cData = (double)data;
 			XPathNodeIterator iterator = valuesNavigator.Select("ns:FilterLow", _namespaceManager);
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			foreach (XPathNavigator filter in iterator)
 			{
-				double dataParam0 = navigatorParam0.ValueAsDouble;
-				if (cData < dataParam0)
+				if (cData < filter.ValueAsDouble)
 				{
 					return false;
 				}
 			}
 
 			iterator = valuesNavigator.Select("ns:FilterHigh", _namespaceManager);
-			foreach (XPathNavigator navigatorParam0 in iterator)
+			foreach (XPathNavigator filter in iterator)
 			{
-				double dataParam0 = navigatorParam0.ValueAsDouble;
-				if (cData > dataParam0)
+				if (cData > filter.ValueAsDouble)
 				{
 					return false;
 				}
@@ -1275,39 +1260,39 @@ namespace TalbeNia.Communicator
 
 		internal static int ConvertToNumeric(BitArray bits)
 		{
-			int num = 0;
-			int num2 = 0;
+			int result = 0;
+			int power = 0;
 			// Reads the extracted bits MSB-first, so the last bit has weight 1. Example: bits
 			// [1,0,1,1] give 8+0+2+1 = 11.
 			for (int i = bits.Length - 1; i >= 0; i--)
 			{
-				num += bits.Get(i) ? Convert.ToInt32(Math.Pow(2.0, (double)num2)) : 0;
-				num2++;
+				result += bits.Get(i) ? Convert.ToInt32(Math.Pow(2.0, power)) : 0;
+				power++;
 			}
-			return num;
+			return result;
 		}
 
 		private int ConvertToNumericOfEEPROM(BitArray bits)
 		{
-			int num = 0;
-			int num2 = 0;
+			int result = 0;
+			int power = 0;
 			// Reads the bits LSB-first, the reverse of ConvertToNumeric, to match the unreversed
 			// EEPROM byte layout. Example: bits [1,0,1,1] give 1+0+4+8 = 13.
 			for (int i = 0; i < bits.Length; i++)
 			{
-				num += bits.Get(i) ? Convert.ToInt32(Math.Pow(2.0, (double)num2)) : 0;
-				num2++;
+				result += bits.Get(i) ? Convert.ToInt32(Math.Pow(2.0, power)) : 0;
+				power++;
 			}
-			return num;
+			return result;
 		}
 
 		private byte[] ReverseByte(byte[] bytes)
 		{
-			List<byte> drlist = new List<byte>();
-			foreach (byte bytparam0 in bytes)
+			List<byte> reversed = new List<byte>();
+			foreach (byte original in bytes)
 			{
 				byte[] byteData = new byte[1];
-				byteData[0] = bytparam0;
+				byteData[0] = original;
 				
 				BitArray bits = new BitArray(byteData);
 				// Swaps bit i with bit 7-i inside one byte. Example: 0x01 becomes 0x80 and 0xC0
@@ -1321,9 +1306,9 @@ namespace TalbeNia.Communicator
 				byteData = new byte[1];
 				bits.CopyTo(byteData, 0);
 
-				drlist.Add(byteData[0]);
+				reversed.Add(byteData[0]);
 			}
-			return drlist.ToArray();
+			return reversed.ToArray();
 		}
 
 		internal static BitArray ExtractBits(int startIndex, int endIndex, byte[] data)
@@ -1333,18 +1318,18 @@ namespace TalbeNia.Communicator
 			// packet bit 24, the first bit of the fourth byte.
 			startIndex += 24;
 			endIndex += 24;
-			List<bool> drlist = new List<bool>();
+			List<bool> extracted = new List<bool>();
 			BitArray bits = new BitArray(data);
 			for (int i = startIndex; i <= endIndex; i++)
 			{
-				drlist.Add(bits.Get(i));
+				extracted.Add(bits.Get(i));
 			}
-			return new BitArray(drlist.ToArray());
+			return new BitArray(extracted.ToArray());
 		}
 
-		private BitArray ExtractBitsOfEERPOMPacket(int startIndex, int endIndex, byte[] data)
+		private BitArray ExtractBitsOfEEPROMPacket(int startIndex, int endIndex, byte[] data)
 		{
-			List<bool> drlist = new List<bool>();
+			List<bool> extracted = new List<bool>();
 			BitArray bits = new BitArray(data);
 			try
 			{
@@ -1352,14 +1337,14 @@ namespace TalbeNia.Communicator
 				// fewer bits.
 				for (int i = startIndex; i <= endIndex; i++)
 				{
-					drlist.Add(bits.Get(i));
+					extracted.Add(bits.Get(i));
 				}
 			}
 			catch (Exception)
 			{
-				System.Diagnostics.Debug.WriteLine("");
+				Debug.WriteLine("");
 			}
-			return new BitArray(drlist.ToArray());
+			return new BitArray(extracted.ToArray());
 		}
 
 		private byte[] GetBufferProtocolXml(String fileName)
@@ -1381,8 +1366,7 @@ namespace TalbeNia.Communicator
 				}
 				else
 				{
-					byte[] plainData = TalbeNia.Shared.CryptoAES.Decrypt(buffer, "PROTOCOL_KEY_PLACEHOLDER");
-					return plainData;
+					return CryptoAES.Decrypt(buffer, "PROTOCOL_KEY_PLACEHOLDER");
 				}
 			}
 		}
