@@ -63,7 +63,7 @@ namespace TalbeNia.Communicator
         }
 
         private bool _timeJumpRequested = false;
-        private DateTime _requestedimeToJump = new DateTime();
+        private DateTime _requestedTimeToJump = new DateTime();
 
         /// <summary>
         /// The record file is scanned here for start time, end time and encryption, so a missing
@@ -205,9 +205,9 @@ namespace TalbeNia.Communicator
             {
                 // Resets the pacing reference to the jump target so the next packet waits only for
                 // its distance from the requested time.
-                _streamReader.BaseStream.Position = _fileHandler.SearchTimeInFile(_requestedimeToJump);
+                _streamReader.BaseStream.Position = _fileHandler.SearchTimeInFile(_requestedTimeToJump);
                 _streamReader.DiscardBufferedData();
-                _previousTimeStamp = _requestedimeToJump;
+                _previousTimeStamp = _requestedTimeToJump;
 
                 _timeJumpRequested = false;
             }
@@ -232,9 +232,9 @@ namespace TalbeNia.Communicator
                     return true;
                 }
 
-                string[] temp = packet.Split('/');
+                string[] tokens = packet.Split('/');
                 DateTime timeStamp = _fileHandler.GetLineTime(packet);
-                string data = temp[2];
+                string data = tokens[2];
 
                 if (!RecordFileHandler.CheckValidPacket(data))
                 {
@@ -245,8 +245,7 @@ namespace TalbeNia.Communicator
                 // without delay.
                 if (_previousTimeStamp > DateTime.MinValue)
                 {
-                    TimeSpan diff = new TimeSpan();
-                    diff = timeStamp - _previousTimeStamp;
+                    TimeSpan diff = timeStamp - _previousTimeStamp;
 
                     if (diff.Ticks > 0)
                     {
@@ -254,12 +253,12 @@ namespace TalbeNia.Communicator
                         // jump request can cut the wait short.
                         long cumulatedTime = Convert.ToInt32(diff.TotalMilliseconds) / _replaySpeed;
                         long sleep = 0;
-                        int k = 2;
+                        int sleepStep = 2;
 
                         while (cumulatedTime > sleep)
                         {
-                            Thread.Sleep(k);
-                            sleep += k;
+                            Thread.Sleep(sleepStep);
+                            sleep += sleepStep;
 
                             if (_timeJumpRequested)
                             {
@@ -356,7 +355,7 @@ namespace TalbeNia.Communicator
         /// </summary>
         public void Move(DateTime dateTime)
         {
-            _requestedimeToJump = dateTime;
+            _requestedTimeToJump = dateTime;
             _timeJumpRequested = true;
         }
         #endregion

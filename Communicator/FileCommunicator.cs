@@ -60,9 +60,9 @@ namespace TalbeNia.Communicator
             // adapter is dropped and Close then does nothing.
             if (base.Open())
             {
-                (_adapter as FileAdapter).ReplayEndReached += fileAdapter_ReplayEndReached;
-                (_adapter as FileAdapter).RecordTimeStampReceived += FileCommunicator_RecordTimeStampReceived;
-                (_adapter as FileAdapter).IsPaused = false;
+                _fileAdapter.ReplayEndReached += fileAdapter_ReplayEndReached;
+                _fileAdapter.RecordTimeStampReceived += FileCommunicator_RecordTimeStampReceived;
+                _fileAdapter.IsPaused = false;
                 // Replay starts unpaused in the adapter but the communicator reports RecvPaused.
                 _status = CommunicationStatus.RecvPaused;
                 return true;
@@ -84,8 +84,8 @@ namespace TalbeNia.Communicator
             // The null check makes a second Close, or a Close after a failed Open, a no-op.
             if (_adapter != null)
             {
-                (_adapter as FileAdapter).ReplayEndReached -= fileAdapter_ReplayEndReached;
-                (_adapter as FileAdapter).RecordTimeStampReceived -= FileCommunicator_RecordTimeStampReceived;
+                _fileAdapter.ReplayEndReached -= fileAdapter_ReplayEndReached;
+                _fileAdapter.RecordTimeStampReceived -= FileCommunicator_RecordTimeStampReceived;
                 _status = CommunicationStatus.Closed;
                 // Status is set to Closed before the base close runs, and the adapter is cleared
                 // only after it.

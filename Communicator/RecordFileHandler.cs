@@ -58,7 +58,7 @@ namespace TalbeNia.Communicator
         public DateTime GetLineTime(string lineTime)
         {
             DateTime tempDateTime = DateTime.MinValue;
-            string[] timeHaedData = null;
+            string[] lineToken = null;
             int firstIndex = 0;
 
             try
@@ -80,13 +80,11 @@ namespace TalbeNia.Communicator
                     char[] trims = { '/', '\t', '\r', '\n' };
                     // Takes the line from the prefix on; the time field stands between the first
                     // two slashes, whatever the prefix's length.
-                    string substringTable = lineTime.Substring(firstIndex);
-                    timeHaedData = substringTable.Split(trims); //Parser didn't work with direct array str
+                    string record = lineTime.Substring(firstIndex);
+                    lineToken = record.Split(trims); //Parser didn't work with direct array str
 
-                    string dateString = timeHaedData[1];
-                    string spliter = ":";
-                    char[] spliterCharArray = spliter.ToCharArray();
-                    string[] dateDatas = dateString.Split(spliterCharArray, 2);
+                    string dateString = lineToken[1];
+                    string[] dateDatas = dateString.Split(new char[] { ':' }, 2);
 
                     // ToString("d") and Parse both use the current culture, so the date round-trip
                     // depends on the same culture settings.
@@ -134,7 +132,7 @@ namespace TalbeNia.Communicator
 
                 // The search starts at mid-file, and the position it returns may fall in the
                 // middle of a line.
-                int ret = SearchTargetTime(fs, startIndex, maxLen, (maxLen - startIndex) / 2, requestedTime, out targetPosition);
+                SearchTargetTime(fs, startIndex, maxLen, (maxLen - startIndex) / 2, requestedTime, out targetPosition);
                 return targetPosition;
             }
         }
@@ -154,8 +152,8 @@ namespace TalbeNia.Communicator
             bool getDateFlag = false;
             bool getTimeFlag = false;
 
-            string StartDate = string.Empty;
-            string StartTime = string.Empty;
+            string startDate = string.Empty;
+            string startTime = string.Empty;
 
             using (StreamReader stream = new StreamReader(filePath))
             {
@@ -174,7 +172,7 @@ namespace TalbeNia.Communicator
                         if (Regex.IsMatch(lineToken[1], datePattern))
                         {
                             getDateFlag = true;
-                            StartDate = lineToken[1];
+                            startDate = lineToken[1];
                         }
                     }
 
@@ -188,7 +186,7 @@ namespace TalbeNia.Communicator
                         if (Regex.IsMatch(lineToken[1], timePattern))
                         {
                             getTimeFlag = true;
-                            StartTime = lineToken[1];
+                            startTime = lineToken[1];
                         }
                     }
 
@@ -199,7 +197,7 @@ namespace TalbeNia.Communicator
                 }
             }
 
-            return MakeDateTime(StartDate, StartTime);
+            return MakeDateTime(startDate, startTime);
         }
 
         private static DateTime GetEndTime(string filePath)
@@ -265,9 +263,7 @@ namespace TalbeNia.Communicator
 
             try
             {
-                string spliter = ":";
-                char[] spliterCharArray = spliter.ToCharArray();
-                string[] dateDatas = aTime.Split(spliterCharArray, 2);
+                string[] dateDatas = aTime.Split(new char[] { ':' }, 2);
 
                 result = DateTime.Parse(aDate + " " + dateDatas[1]);
                 result = result.AddDays(Convert.ToInt32(dateDatas[0]));
@@ -292,9 +288,7 @@ namespace TalbeNia.Communicator
 
                     if (firstIndex == 0)
                     {
-                        string splitCode = "/";
-                        char[] cutNumbers = splitCode.ToCharArray();
-                        string[] message = packet.Split(cutNumbers, 3);
+                        string[] message = packet.Split(new char[] { '/' }, 3);
 
                         // A plain-text record passes the PDU check; if the first RCV line's data
                         // fails it, the whole file is treated as encrypted.
@@ -381,15 +375,15 @@ namespace TalbeNia.Communicator
             stream.Position = currentPosition;
 
             int length = stream.Read(readByte, 0, readByte.Length);
-            string dummyStr = System.Text.Encoding.UTF8.GetString(readByte);
+            string window = System.Text.Encoding.UTF8.GetString(readByte);
 
             if (length == readByte.Length)
             {
-                dummyStr = dummyStr.Substring(0, dummyStr.LastIndexOf('\n') + 1);
+                window = window.Substring(0, window.LastIndexOf('\n') + 1);
             }
 
             string[] stringSeparators = new string[] { "\r\n" };
-            string[] packets = dummyStr.Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries);
+            string[] packets = window.Split(stringSeparators, StringSplitOptions.RemoveEmptyEntries);
 
             int count = 0;
 
