@@ -125,11 +125,11 @@ namespace TalbeNia.Communicator
             byte data;
             byte[] rejectedPacket;
             string strRejectedPacket;
-            byte[] dataRecevied = e.Data;
+            byte[] dataReceived = e.Data;
 
-            for (int i = 0; i < dataRecevied.Length; i++)
+            for (int i = 0; i < dataReceived.Length; i++)
             {
-                data = dataRecevied[i];
+                data = dataReceived[i];
                 _buffer.Write(data);
 
                 /// check if the packet is completed
@@ -189,7 +189,7 @@ namespace TalbeNia.Communicator
                 /// check anything is detected out of generic sequence.
                 if( tail - offset >= 7 &&                // STX up to the packet[5] and packet[6] fields
                     offset + 3 < data.Length &&
-                    data[offset] == 0x32 &&              // STX
+                    data[offset] == STARTMARK &&         // STX
                     data[offset + 1] == 0xC8 &&          // Message Code 0xC8
                     data[offset + 3] == 0xF5 )           // CP to CI Command 0xF5
                 {

@@ -132,17 +132,15 @@ namespace TalbeNia.Communicator
             {
                 try
                 {
-                    long time = DateTime.Now.Ticks;
-                    char[] para = new char[3];
-                    char temp;
-                    string str = "";
+                    char character;
+                    string token = "";
 
                     while (_streamReader.Peek() > -1)
                     {
-                        temp = (char)_streamReader.Read();
-                        if (!char.IsWhiteSpace(temp))
+                        character = (char)_streamReader.Read();
+                        if (!char.IsWhiteSpace(character))
                         {
-                            str += temp;
+                            token += character;
                         }
                         else
                         {
@@ -156,13 +154,9 @@ namespace TalbeNia.Communicator
                         _isEOF = true;
                         MessageBox.Show("EOF");
                     }
-                    time = DateTime.Now.Ticks - time;
-                 
                     // A token that is not valid hex throws here; the catch drops it and the loop
                     // moves on to the next token.
-                    Byte temp2 = System.Convert.ToByte(str, 16);
-
-                    _receiveBuffer[0] = temp2;
+                    _receiveBuffer[0] = Convert.ToByte(token, 16);
 
                     // The 10 ms pause paces the replay at about one byte per 10 ms.
                     Thread.Sleep(10);

@@ -117,9 +117,7 @@ namespace TalbeNia.Communicator
             {
                 try
                 {
-                    long time = DateTime.Now.Ticks;
                     int length = _serialDevice.Read(_receiveBuffer, 0, _receiveBuffer.Length);
-                    time = DateTime.Now.Ticks - time;
 
                     // A device that is gone reads nothing, and ends the reading as a failed read does.
                     if (length == 0)

@@ -136,8 +136,7 @@ namespace TalbeNia.Communicator
             string[] array = data.Split(new char[] { '\t' }, 2);
             // Trailing tabs, spaces, nulls and line breaks are trimmed so the split below yields
             // no empty last token.
-            string szValue = array[1].TrimEnd(delimiterChars);
-            return szValue;
+            return array[1].TrimEnd(delimiterChars);
         }
         
         private bool DoWork()

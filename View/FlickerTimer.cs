@@ -5,7 +5,7 @@ using TalbeNia.Shared;
 namespace TalbeNia.View {
     public static class FlickerTimer {
         private static Timer _timer = new Timer();
-        private static bool _isHightLight = false;
+        private static bool _isHighlight = false;
 
         public static event EventHandler<BoolEventArgs> FlickerToggled;
 
@@ -24,14 +24,14 @@ namespace TalbeNia.View {
             _timer.Stop();
             _timer.Tick -= new EventHandler(_timer_Tick);
             // Raises no event, so listeners keep the last state they received.
-            _isHightLight = false;
+            _isHighlight = false;
         }
 
         private static void _timer_Tick(object sender, EventArgs e) {
-            _isHightLight = !_isHightLight;
+            _isHighlight = !_isHighlight;
 
             if (FlickerToggled != null) {
-                FlickerToggled(null, new BoolEventArgs(_isHightLight));
+                FlickerToggled(null, new BoolEventArgs(_isHighlight));
             }
         }
     }
